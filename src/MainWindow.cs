@@ -209,7 +209,7 @@ internal sealed class MainWindow : Form {
       case "shell.reveal": {
         string path = AllowedPath(TextAt(payload, "path"));
         if (type == "shell.reveal") Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\"") { UseShellExecute = true });
-        else Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        else OpenWithShell(path);
         return new { ok = true };
       }
       case "file.saveUpload": return SaveUpload(payload);
@@ -222,11 +222,11 @@ internal sealed class MainWindow : Form {
       case "window.minimize": WindowState = FormWindowState.Minimized; return new { ok = true };
       case "window.toggleMaximize": WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized; return new { ok = true };
       case "window.close": BeginInvoke(new System.Action(Close)); return new { ok = true };
-      case "app.openClientFolder": Process.Start(new ProcessStartInfo(root) { UseShellExecute = true }); return new { ok = true };
+      case "app.openClientFolder": OpenWithShell(root); return new { ok = true };
       case "app.openExternal": {
         // External links are limited to one https host on the default port.
         Uri uri; if (!Uri.TryCreate(TextAt(payload, "url"), UriKind.Absolute, out uri) || uri.Scheme != "https" || uri.Host != "panel.vendor.example" || !uri.IsDefaultPort || uri.UserInfo != "") throw new BridgeError("path_denied");
-        Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); return new { ok = true };
+        OpenWithShell(uri.AbsoluteUri); return new { ok = true };
       }
       case "selftest.finish": {
         // Only a dev build started with a selftest path may finish the self-test.
@@ -244,6 +244,12 @@ internal sealed class MainWindow : Form {
       default: throw new BridgeError("unknown_type");
     }
   }
+
+  /// <summary>
+  /// Mono 6.8 looks up xdg-open for a file or link that is not a program but never starts it, so
+  /// off Windows xdg-open is started by name.
+  /// </summary>
+  private static void OpenWithShell(string target) { Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(target) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false }); }
 
   private static Dictionary<string, object> ObjectAt(Dictionary<string, object> parent, string key, bool required) {
     object value;
