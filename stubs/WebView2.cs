@@ -117,9 +117,11 @@ namespace Microsoft.Web.WebView2.Core {
     public void Navigate(string uri) { Call(session, "Page.navigate", new { url = uri }); }
     public void PostWebMessageAsString(string webMessageAsString) { Call(session, "Runtime.evaluate", new { expression = "window.chrome.webview.__deliver(" + json.Serialize(webMessageAsString) + ")" }); }
 
+    // Chromium is asked to close first, so that it ends its own helper processes.
     internal void Close() {
+      Call(null, "Browser.close", new { });
       outgoing.CompleteAdding();
-      try { if (!browser.HasExited) { browser.Kill(); browser.WaitForExit(5000); } } catch (InvalidOperationException) { }
+      try { if (!browser.WaitForExit(5000)) { browser.Kill(); browser.WaitForExit(5000); } } catch (InvalidOperationException) { }
       browser.Dispose();
     }
 
