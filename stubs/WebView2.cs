@@ -95,7 +95,7 @@ namespace Microsoft.Web.WebView2.Core {
       string[] port = File.ReadAllLines(portFile);
       await socket.ConnectAsync(new Uri("ws://127.0.0.1:" + port[0] + port[1]), CancellationToken.None);
       new Thread(delegate() { foreach (string message in outgoing.GetConsumingEnumerable()) socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, CancellationToken.None).Wait(); }) { IsBackground = true }.Start();
-      Task.Run((Func<Task>)ReceiveLoop).ConfigureAwait(false);
+      _ = Task.Run((Func<Task>)ReceiveLoop);
       var targets = (object[])(await Call(null, "Target.getTargets", new { }))["targetInfos"];
       target = (string)targets.Cast<Dictionary<string, object>>().First(delegate(Dictionary<string, object> t) { return (string)t["type"] == "page"; })["targetId"];
       session = (string)(await Call(null, "Target.attachToTarget", new { targetId = target, flatten = true }))["sessionId"];
