@@ -8,7 +8,6 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
-#include <string.h>
 #include <sys/prctl.h>
 #include <sys/stat.h>
 #include <sys/wait.h>
@@ -35,6 +34,10 @@ static void *reaper(void *unused) {
     int kept = 0;
     for (int i = 0; i < member_count; i++) if (waitpid(members[i], NULL, WNOHANG) == 0) members[kept++] = members[i];
     member_count = kept;
+    /* An assigned process is forgotten once Mono has reaped it, so the list never fills. */
+    kept = 0;
+    for (int i = 0; i < assigned_count; i++) if (kill(assigned[i], 0) == 0) assigned[kept++] = assigned[i];
+    assigned_count = kept;
     for (int j = 0; j < 16; j++) {
       if (!jobs[j]) continue;
       char path[160]; snprintf(path, sizeof path, "%s/cgroup.procs", jobs[j]->path);
