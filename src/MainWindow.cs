@@ -290,7 +290,10 @@ internal sealed class MainWindow : Form {
     } catch { throw new BridgeError("config_invalid"); }
   }
   private Credentials MergeCredentials(Dictionary<string, object> payload, bool requireConnect) {
-    Credentials credentials = ReadCredentials();
+    // Stored settings that cannot be read, such as a key file from another Windows user, give way
+    // to a new connection from the page, so that they can be replaced.
+    Credentials credentials;
+    try { credentials = ReadCredentials(); } catch (BridgeError) { if (!payload.ContainsKey("aiConnectJson")) throw; credentials = new Credentials(); }
     if (payload.ContainsKey("aiConnectJson")) {
       try {
         var document = json.DeserializeObject(TextAt(payload, "aiConnectJson")) as Dictionary<string, object>;

@@ -64,7 +64,8 @@ public sealed class Tests {
 
   [Fact]
   public void ConfigSaveKeepsTheConnectionAndMasksTheKey() {
-    using (MainWindow window = NewWindow(NewRoot())) {
+    string root = NewRoot();
+    using (MainWindow window = NewWindow(root)) {
       Assert.Equal(false, Call(window, "config.get", new { })["configured"]);
       Assert.Equal(true, Call(window, "config.save", new { aiConnectJson = Connect("http://127.0.0.1:8765/mcp", "Bearer abc"), apiKey = " sk-test-12345678 " })["ok"]);
       var config = Call(window, "config.get", new { });
@@ -73,6 +74,10 @@ public sealed class Tests {
       Assert.Equal("invalid_ai_connect", Error(window, "config.save", new { aiConnectJson = Connect("https://shop.example/mcp", "Bearer abc"), apiKey = "sk-x" }));
       Assert.Equal("invalid_ai_connect", Error(window, "config.save", new { aiConnectJson = "{\"url\":\"http://localhost:1/mcp\"}", apiKey = "sk-x" }));
       Assert.Equal("http://127.0.0.1:8765/mcp", Call(window, "config.get", new { })["url"]);
+      // A key file that cannot be read is replaced by a new save.
+      File.WriteAllBytes(Path.Combine(root, "data", "key.dpapi"), new byte[] { 1, 2, 3 });
+      Call(window, "config.save", new { aiConnectJson = Connect("http://127.0.0.1:8765/mcp", "Bearer abc"), apiKey = "sk-new-87654321" });
+      Assert.Equal("sk-••••4321", Call(window, "config.get", new { })["secret"]);
     }
   }
 
